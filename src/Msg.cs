@@ -61,3 +61,30 @@ public class Msg
 		}
 	}
 }
+
+/// <summary>
+/// Each value is the index of its text in Msg's table.
+/// </summary>
+public enum MsgId
+{
+	OK = 0,
+	PORT_OPEN = 1,
+	FILE_OPEN = 2,
+	ERR_FILE_NOT_SPECIFIED = 3,
+	ERR_FILE_NOT_EXIST = 4,
+	ERR_FILE_READ = 5,
+	WRITE_BLOCK = 6,
+	SET_BANK = 8,
+	VERIFY_BLOCK = 12,
+	ERR_NO_PORT = 18,
+	ERR_CMD_ENTER = 24,
+	ERR_CMD_EXIT = 25,
+	ERR_CMD_SETBANK = 26,
+	ERR_CMD_READ = 27,
+	ERR_Block_READ = 28,
+	ERR_CMD_WRITE = 29,
+	ERR_Block_WRITE = 30,
+	ERR_CMD_SETADDR = 31,
+	ENTER_ICP = 33,
+	READ_MCUID = 39
+}

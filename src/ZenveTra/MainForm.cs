@@ -2229,8 +2229,8 @@ namespace ZenveTra
 								state = TRANSMITTER_STATE.start;
 							}
 						// Example: with endaddr 0x3FF and a count starting at 0, two blocks are
-						// sent (count 512, then 1024). Since 1024 >= 1023, the state moves to end.
-						if (cksum_len >= endaddr) {
+						// sent (count 512, then 1024). Since 1024 > 1023, the state moves to end.
+						if (cksum_len > endaddr) {
 							state = TRANSMITTER_STATE.end;
 						}
 							break;
