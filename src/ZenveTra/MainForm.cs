@@ -2240,7 +2240,7 @@ namespace ZenveTra
 							ShowConsoleMsg(string.Format("Checksum : {0}, Xor : {1}\n", cs.ToString("X4"), xor.ToString("X2")));
 							// This pushes cksum_len past the while limit, so the loop ends after
 							// the finish command.
-							cksum_len = endaddr + UART_BB_BLOCK_SIZE;
+							cksum_len = endaddr + UART_BB_BLOCK_SIZE + 1;
 							
 							if(isUpdateSubMCU || isUpdateMainMCU)
 							{
@@ -2266,7 +2266,7 @@ namespace ZenveTra
 							break;
 					}
 				}
-				while (cksum_len < (endaddr + UART_BB_BLOCK_SIZE) && (this.btnCanel.Enabled == true));
+				while (cksum_len <= (endaddr + UART_BB_BLOCK_SIZE) && (this.btnCanel.Enabled == true));
                 _report.WriteProgress(100);
 				ShowConsoleMsg("\n\n OOOOO    K    K\n");
 				ShowConsoleMsg("O     O   K  K\n");
