@@ -86,5 +86,6 @@ public enum MsgId
 	ERR_Block_WRITE = 30,
 	ERR_CMD_SETADDR = 31,
 	ENTER_ICP = 33,
+	ERR_ENTER_ICP = 34,
 	READ_MCUID = 39
 }

@@ -8,7 +8,8 @@
  * One programmer is attached, unless HIDSTUB_NONE is set to a non-empty value. It holds a
  * 128 KiB main-chip image and three 64 KiB SPI banks, all 0xFF when new, and a 512-byte block
  * buffer. Reports are 8 bytes each way: request [0] report id, [1] opcode, [2] data length,
- * [3..7] data; reply [0] report id, [1] opcode, [2] state (0, ready), [3..7] data.
+ * [3..7] data; reply [0] report id, [1] opcode, [2] state (0, ready, or HIDSTUB_STATE where it is
+ * set), [3..7] data.
  * PROGRAM_SUBMCU_FINISHED writes the image, up to its highest programmed block, to the file
  * HIDSTUB_MCU (default mcu-image.bin); PROGRAM_SPI_FINISH writes the three banks to HIDSTUB_SPI
  * (default spi-banks.bin). Each programmed block, each finish and PROGRAM_MCU print a line on
@@ -151,6 +152,7 @@ int WriteFile(void *handle, const unsigned char *req, int size, int *done, void 
 	}
 	memset(reply, 0, sizeof reply);
 	reply[1] = req[1];
+	reply[2] = getenv("HIDSTUB_STATE") ? (unsigned char)atoi(getenv("HIDSTUB_STATE")) : 0;
 	switch (req[1]) {
 	case 0x03: /* RESET_BLOCK_INDEX */
 	case 0x31: /* RESET_SUBMCU_BLOCK_IDX */

@@ -27,6 +27,7 @@ public class MainFormTests : IDisposable
 		spiFile = Path.Combine(dir, "spi-banks.bin");
 		logFile = Path.Combine(dir, "programmer.log");
 		Environment.SetEnvironmentVariable("HIDSTUB_NONE", null);
+		Environment.SetEnvironmentVariable("HIDSTUB_STATE", null);
 		Environment.SetEnvironmentVariable("HIDSTUB_MCU", mcuFile);
 		Environment.SetEnvironmentVariable("HIDSTUB_SPI", spiFile);
 		Environment.SetEnvironmentVariable("HIDSTUB_LOG", logFile);
@@ -266,10 +267,19 @@ public class MainFormTests : IDisposable
 		ConfirmUpdate();
 		Pump(() => Status == "File is Not Specified", "File is Not Specified");
 
+		// A programmer that answers busy when asked to enter ICP.
+		string update = Write("update.bin", ChipImage(1024, 1));
+		Environment.SetEnvironmentVariable("HIDSTUB_STATE", "1");
+		Open();
+		Find("Bank0_FilePath").Text = update;
+		Click("EE Checksum");
+		ConfirmUpdate();
+		Pump(() => Status == Msg.GetStr(MsgId.ERR_ENTER_ICP), "Enter ICP Error");
+
 		// No programmer attached.
 		Environment.SetEnvironmentVariable("HIDSTUB_NONE", "1");
 		Open();
-		Find("Bank0_FilePath").Text = Write("update.bin", ChipImage(512, 1));
+		Find("Bank0_FilePath").Text = update;
 		Click("EE Checksum");
 		ConfirmUpdate();
 		Pump(() => Status == CMessages.Get(21), "Can not Find Specified HID Device");

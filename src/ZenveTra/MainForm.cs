@@ -2223,10 +2223,15 @@ namespace ZenveTra
 
 						case TRANSMITTER_STATE.wait_for_ack:
 							// buff still holds the reply to the init command, because the start
-							// state does not replace it. A zero in byte 2 lets the next block go.
+							// state does not replace it. A zero in byte 2 lets the next block go;
+							// any other state ends the update, as nothing would refresh it.
 							if (buff[2] == 0x00)
 							{
 								state = TRANSMITTER_STATE.start;
+							}
+							else
+							{
+								throw new Exception(Msg.GetStr(MsgId.ERR_ENTER_ICP));
 							}
 						// Example: with endaddr 0x3FF and a count starting at 0, two blocks are
 						// sent (count 512, then 1024). Since 1024 > 1023, the state moves to end.
