@@ -1664,12 +1664,11 @@ namespace ZenveTra
 			uint csl = 0;
 			byte xor = 0;
 			byte xor1 = 0;
-			
+			CUSB uPort = new CUSB();
 			try
 			{
 				string optionstr = (onlyverify ? "Verify " : "Write ");
 				
-				CUSB uPort = new CUSB();
 				OpenUSBTran(ref uPort);
 
 				// The erase command is sent before any bank is written.
@@ -1758,6 +1757,7 @@ namespace ZenveTra
 			}
 			catch (Exception e)
 			{
+				uPort.Close();
 				WriteErr(e.Message);
 				ret = false;
 			}
@@ -2092,13 +2092,13 @@ namespace ZenveTra
 				}
 			}
 
+			CUSB uPort = new CUSB();
 			try
 			{
 				if (m_strUSBSymbolicLinks.Length == 0)
 				{
 					throw new Exception(CMessages.Get(21));
 				}
-				CUSB uPort = new CUSB();
 				uPort.Open(m_strUSBSymbolicLinks[0]);
 
 				if (isUpdateSubMCU)
@@ -2312,6 +2312,7 @@ namespace ZenveTra
 			}
 			catch (Exception localException)
 			{
+				uPort.Close();
 				ShowConsoleMsg("\n\nN     N   GGGGGG\n");
 				ShowConsoleMsg("NN    N   G     G\n");
 				ShowConsoleMsg("N N   N   G     \n");
@@ -2938,8 +2939,9 @@ namespace ZenveTra
 		}
 
 		/// <summary>
-		/// There is one instance per form, reused for every report. Its text reports pass -1 as the
-		/// percentage, so ProgressChanged never treats them as progress.
+		/// There is one instance per form. Each text report posts a copy of it, so a later report
+		/// does not overwrite one not yet shown. Text reports pass -1 as the percentage, so
+		/// ProgressChanged never treats them as progress.
 		/// </summary>
 		private class ProgressReport
 		{
@@ -2963,21 +2965,21 @@ namespace ZenveTra
 			{
 				_type = ReportType.MESSAGE;
 				_message = m;
-				_bgworker.ReportProgress(-1, this);
+				_bgworker.ReportProgress(-1, MemberwiseClone());
 			}
 
 			public void WriteMCUID(string m)
 			{
 				_type = ReportType.MCUID;
 				_message = m;
-				_bgworker.ReportProgress(-1, this);
+				_bgworker.ReportProgress(-1, MemberwiseClone());
 			}
 
 			public void WriteErr(string m)
 			{
 				_type = ReportType.ERROR;
 				_message = m;
-				_bgworker.ReportProgress(-1, this);
+				_bgworker.ReportProgress(-1, MemberwiseClone());
 			}
 
 			public ReportType type
