@@ -144,6 +144,7 @@ int CloseHandle(void *handle)
 int WriteFile(void *handle, const unsigned char *req, int size, int *done, void *overlapped)
 {
 	const unsigned char *data = req + 3;
+	const char *state = getenv("HIDSTUB_STATE");
 	unsigned len = req[2];
 	if (is_new) {
 		memset(image, 0xFF, sizeof image);
@@ -152,7 +153,7 @@ int WriteFile(void *handle, const unsigned char *req, int size, int *done, void 
 	}
 	memset(reply, 0, sizeof reply);
 	reply[1] = req[1];
-	reply[2] = getenv("HIDSTUB_STATE") ? (unsigned char)atoi(getenv("HIDSTUB_STATE")) : 0;
+	reply[2] = state ? (unsigned char)atoi(state) : 0;
 	switch (req[1]) {
 	case 0x03: /* RESET_BLOCK_INDEX */
 	case 0x31: /* RESET_SUBMCU_BLOCK_IDX */
