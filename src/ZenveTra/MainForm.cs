@@ -347,7 +347,7 @@ namespace ZenveTra
 			this.tsBtn_USBCheckSPI.Name = "tsBtn_USBCheckSPI";
 			this.tsBtn_USBCheckSPI.Size = new System.Drawing.Size(36, 36);
 			this.tsBtn_USBCheckSPI.Text = "EE Checksum";
-			this.tsBtn_USBCheckSPI.Click += new System.EventHandler(this.toolStripButton2_Click);
+			this.tsBtn_USBCheckSPI.Click += new System.EventHandler(this.tsBtn_USBCheckSPI_Click);
 			// 
 			// tsBtn_USBBurnSPI
 			// 
@@ -358,7 +358,7 @@ namespace ZenveTra
 			this.tsBtn_USBBurnSPI.Size = new System.Drawing.Size(36, 36);
 			this.tsBtn_USBBurnSPI.Text = "Burn EE";
 			this.tsBtn_USBBurnSPI.Visible = false;
-			this.tsBtn_USBBurnSPI.Click += new System.EventHandler(this.toolStripButton1_Click);
+			this.tsBtn_USBBurnSPI.Click += new System.EventHandler(this.tsBtn_USBBurnSPI_Click);
 			// 
 			// toolStripSeparator4
 			// 
@@ -413,7 +413,7 @@ namespace ZenveTra
 			this.tUpdateSubMCU.Text = "Update Sub-Chip";
 			this.tUpdateSubMCU.ToolTipText = "Update Sub-Chip";
 			this.tUpdateSubMCU.Visible = false;
-			this.tUpdateSubMCU.Click += new System.EventHandler(this.tBurnEP_Click);
+			this.tUpdateSubMCU.Click += new System.EventHandler(this.tUpdateSubMCU_Click);
 			// 
 			// QuickChecksum_BT
 			// 
@@ -591,7 +591,7 @@ namespace ZenveTra
 			this.btnCanel.Text = "Cancel";
 			this.btnCanel.UseVisualStyleBackColor = true;
 			this.btnCanel.Visible = false;
-			this.btnCanel.Click += new System.EventHandler(this.button1_Click);
+			this.btnCanel.Click += new System.EventHandler(this.btnCanel_Click);
 			// 
 			// mtbSiteType1
 			// 
@@ -698,8 +698,8 @@ namespace ZenveTra
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Show;
 			this.Text = "Windows Updater Ver 0.08";
 			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
-			this.Load += new System.EventHandler(this.Form1_Load);
-			this.Resize += new System.EventHandler(this.Form1_SizeChanged);
+			this.Load += new System.EventHandler(this.MainForm_Load);
+			this.Resize += new System.EventHandler(this.MainForm_Resize);
 			this.ToolBarStrip.ResumeLayout(false);
 			this.ToolBarStrip.PerformLayout();
 			this.statusStrip1.ResumeLayout(false);
@@ -752,7 +752,7 @@ namespace ZenveTra
 
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			PortToolComboBox.Items.Clear();
 			// _report is created here, and every worker op that reports progress depends on it.
@@ -763,7 +763,7 @@ namespace ZenveTra
 		private string[] filter;
 		private int numberoffilter = 10;
 
-		private void Form1_SizeChanged(object sender, System.EventArgs e)
+		private void MainForm_Resize(object sender, System.EventArgs e)
 		{
 			CharRichTextBox.AutoScrollOffset = new Point(CharRichTextBox.Top + CharRichTextBox.Height, CharRichTextBox.Bottom + CharRichTextBox.Width);
 		}
@@ -1118,13 +1118,13 @@ namespace ZenveTra
 
 		/// <summary>
 		/// This opens the file dialog and burns the chosen file as a main-chip update.
-		/// tBurnEP_Click does the same for the sub-chip.
+		/// tUpdateSubMCU_Click does the same for the sub-chip.
 		/// </summary>
 		void DetailChecksum_Click(object sender, System.EventArgs e)
 		{
 			this.isUpdateMainMCU = true;
 			this.isUpdateSubMCU = false;
-			toolStripButton1_Click(sender, e);
+			tsBtn_USBBurnSPI_Click(sender, e);
 		}
 
 		public void UpdateMainChipFromUSB()
@@ -1256,11 +1256,11 @@ namespace ZenveTra
 
 		}
 
-		private void tBurnEP_Click(object sender, EventArgs e)
+		private void tUpdateSubMCU_Click(object sender, EventArgs e)
 		{
 			this.isUpdateMainMCU = false;
 			this.isUpdateSubMCU = true;
-			toolStripButton1_Click(sender, e);
+			tsBtn_USBBurnSPI_Click(sender, e);
 		}
 		void OnUSBChanged(bool bEnable)
 		{
@@ -1614,7 +1614,7 @@ namespace ZenveTra
 			return ret;
 		}
 
-		private void toolStripButton1_Click(object sender, EventArgs e)
+		private void tsBtn_USBBurnSPI_Click(object sender, EventArgs e)
 		{
 			if (this.openFileAndFillinFilePath())
 			{
@@ -2326,7 +2326,7 @@ namespace ZenveTra
 				SetStarConsoleBT(true);
 			}
 		}
-		private void toolStripButton2_Click(object sender, EventArgs e)
+		private void tsBtn_USBCheckSPI_Click(object sender, EventArgs e)
 		{
 			// This reuses the current Bank0 path without a dialog.
 			this.isUpdateMainMCU = true;
@@ -2617,7 +2617,7 @@ namespace ZenveTra
 		/// This clears btnCanel.Enabled first, because the burn loops poll it. It then repeats
 		/// CancelAsync up to 2000 times while the worker is still busy.
 		/// </summary>
-		private void button1_Click(object sender, EventArgs e)
+		private void btnCanel_Click(object sender, EventArgs e)
 		{
 			btnCanel.Enabled = false;
 			short failcount = 0;
@@ -2927,7 +2927,7 @@ namespace ZenveTra
 			{
 				if (this.Bank0_FilePath.Text != "")
 				{
-					toolStripButton2_Click(sender, e);
+					tsBtn_USBCheckSPI_Click(sender, e);
 				} else {
 					DetailChecksum_Click(sender, e);
 				}
