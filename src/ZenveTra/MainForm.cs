@@ -796,9 +796,9 @@ namespace ZenveTra
 					}
 				}
 			}
-			catch (System.Exception amber)
+			catch (System.Exception StartConsoleToolButton_Exception)
 			{
-				WriteErr(amber.Message);
+				WriteErr(StartConsoleToolButton_Exception.Message);
 			}
 			UARTBackgroundWorker.RunWorkerAsync(OPTYPE.CONSOLE);
 		}
@@ -1607,9 +1607,9 @@ namespace ZenveTra
 					}
 				}
 			}
-			catch (Exception BurnSPIFlashFromUSB_Exception)
+			catch (Exception openFileAndFillinFilePath_Exception)
 			{
-				WriteErr(BurnSPIFlashFromUSB_Exception.Message);
+				WriteErr(openFileAndFillinFilePath_Exception.Message);
 			}
 			return ret;
 		}
@@ -2026,8 +2026,8 @@ namespace ZenveTra
 		/// </summary>
 		private void MoveDone()
 		{
-			string fireDir = System.IO.Path.GetDirectoryName(this.Bank0_FilePath.Text);
-			string doneDir = fireDir + "\\" + DONEDIR;
+			string fileDir = System.IO.Path.GetDirectoryName(this.Bank0_FilePath.Text);
+			string doneDir = fileDir + "\\" + DONEDIR;
 			if (!System.IO.Directory.Exists(doneDir))
 			{
 				System.IO.Directory.CreateDirectory(doneDir);
@@ -2121,7 +2121,7 @@ namespace ZenveTra
 				uint startaddr = 0, endaddr = 0;
 				uint addr = 0;
 				uint cs_l = 0;
-				byte blocksss = 0;
+				byte block = 0;
 				LoadFile(Bank0_FilePath.Text, ref filebuf, ref startaddr, ref endaddr);
 				bool termiate_addr_added = false;
 				if (this.isForHDCP > 0)
@@ -2206,16 +2206,16 @@ namespace ZenveTra
 							addr += 512;
 							if (this.isForHDCP != 6)
 							{
-								if (blocksss % 64 == 0)
+								if (block % 64 == 0)
 									ShowConsoleMsg("\n");
 								ShowConsoleMsg(".");
 							}
 							if (isUpdateSubMCU || isUpdateMainMCU)
 							{
-								writeSubMCUFlash(ref uPort, ref tobuf, 0, blocksss++, 0, ref cs, ref cs_l, ref xor);
+								writeSubMCUFlash(ref uPort, ref tobuf, 0, block++, 0, ref cs, ref cs_l, ref xor);
 							}
 							else
-								writeSPIFlash(ref uPort, ref tobuf, 0, blocksss++, 0, ref cs, ref cs_l, ref xor);
+								writeSPIFlash(ref uPort, ref tobuf, 0, block++, 0, ref cs, ref cs_l, ref xor);
 							cksum_len += 512;
 							state = TRANSMITTER_STATE.wait_for_ack;
 
