@@ -888,9 +888,8 @@ namespace ZenveTra
 		}
 		void UpdateConsoleBT(object sender, bool s)
 		{
-			bool temp = s;
-			StartConsoleToolButton.Enabled = temp;
-			StopConsoleToolButton.Enabled = !temp;
+			StartConsoleToolButton.Enabled = s;
+			StopConsoleToolButton.Enabled = !s;
 		}
 		private class ConsoleRXEvent : System.EventArgs
 		{
@@ -1143,11 +1142,11 @@ namespace ZenveTra
 				{
 					uPort.Open(m_strUSBSymbolicLinks[0]);
 					byte len = 0;
-					buff[len++] = (byte)0x45;
-					buff[len++] = (byte)0x50;
-					buff[len++] = (byte)0x39;
-					buff[len++] = (byte)0x36;
-					buff[len++] = (byte)0x33;
+					buff[len++] = 0x45;
+					buff[len++] = 0x50;
+					buff[len++] = 0x39;
+					buff[len++] = 0x36;
+					buff[len++] = 0x33;
 					buff = uPort.UserDefineCmd(USB_OPCode.USER_DEFINE_PROGRAM_MCU, buff, len);
 				}
 				
@@ -1280,11 +1279,11 @@ namespace ZenveTra
 					uPort.Open(m_strUSBSymbolicLinks[0]);
 					byte[] bt = new byte[8];
 					byte len = 0;
-					bt[len++] = (byte)0x45;
-					bt[len++] = (byte)0x50;
-					bt[len++] = (byte)0x39;
-					bt[len++] = (byte)0x36;
-					bt[len++] = (byte)0x33;
+					bt[len++] = 0x45;
+					bt[len++] = 0x50;
+					bt[len++] = 0x39;
+					bt[len++] = 0x36;
+					bt[len++] = 0x33;
 
 					bt = uPort.UserDefineCmd(USB_OPCode.USER_DEFINE_PROGRAM_MCU, bt, len);
 					uPort.Close();
@@ -1489,9 +1488,6 @@ namespace ZenveTra
 					wndMessage.LParam, typeof(DM.DEV_BROADCAST_HDR));
 				if (DM.DBT_DEVTYP_DEVICEINTERFACE == dbcHeader.dbch_devicetype)
 				{
-					DM.DEV_BROADCAST_DEVICEINTERFACE_1 dbcInterface;
-					dbcInterface = (DM.DEV_BROADCAST_DEVICEINTERFACE_1)Marshal.PtrToStructure(
-					   wndMessage.LParam, typeof(DM.DEV_BROADCAST_DEVICEINTERFACE_1));
 					m_strUSBSymbolicLinks = CUSB._EnumPorts_();
 					if (m_strUSBSymbolicLinks.Length == 0)
 					{
@@ -1689,7 +1685,7 @@ namespace ZenveTra
 					// XOR. The counters are then cleared so each bank's figures stand alone, while
 					// checksum and xor1 collect the totals.
 					length = 0;
-					tobuf[length++] = (byte)(0);
+					tobuf[length++] = 0;
 					tobuf[length++] = (byte)(cs >> 8);
 					tobuf[length++] = (byte)(cs);
 					tobuf[length++] = (byte)(xor);
@@ -1712,7 +1708,7 @@ namespace ZenveTra
 						cs.ToString("X4"), xor.ToString("X2"), csl.ToString("D")));
 
 						length = 0;
-						tobuf[length++] = (byte)(1);
+						tobuf[length++] = 1;
 						tobuf[length++] = (byte)(cs >> 8);
 						tobuf[length++] = (byte)(cs);
 						tobuf[length++] = (byte)(xor);
@@ -1735,7 +1731,7 @@ namespace ZenveTra
 						cs.ToString("X4"), xor.ToString("X2"), csl.ToString("D")));
 
 						length = 0;
-						tobuf[length++] = (byte)(2);
+						tobuf[length++] = 2;
 						tobuf[length++] = (byte)(cs >> 8);
 						tobuf[length++] = (byte)(cs);
 						tobuf[length++] = (byte)(xor);
@@ -1830,9 +1826,6 @@ namespace ZenveTra
 				// must set csl to 0 before the first block.
 				if (k != 0 && (k + 4) % UART_BB_BLOCK_SIZE == 0)
 				{
-					byte block = i;
-					if (bank != 0)
-						block -= startblock;
 					j = 0x00;
 					tobuf1[j++] = (byte)(csl / UART_BB_BLOCK_SIZE);
 					tobuf1 = uPort.UserDefineCmd(USB_OPCode.USER_DEFINE_PROGRAM_SUBMCU_BLOCK, tobuf1, j);
@@ -2143,8 +2136,7 @@ namespace ZenveTra
 					this.ShowConsoleMsg("Update bin file is for ");
 					foreach(byte a in filebuf) {
 						if(count > 15 && count < 127 && a != 0){
-							char temp = (char)a;
-							this.ShowConsoleMsg(string.Format("{0}",temp));
+							this.ShowConsoleMsg(string.Format("{0}", (char)a));
 						}
 						count++;
 					}
@@ -2160,7 +2152,7 @@ namespace ZenveTra
 						finallength++;
 					}
 					for (
-						uint k = (uint)(endaddr + 1);
+						uint k = endaddr + 1;
 						k < finallength * UART_BB_BLOCK_SIZE;
 						k++)
 					{
