@@ -125,7 +125,7 @@ namespace ZenveTra
 		private string titleTemp;
 		private int _baudrate = 57600;
 		private OPTYPE _nextop = OPTYPE.NONE;
-		private byte[] m_fileBuf = new byte[0x10000];
+		private byte[] m_fileBuf = new byte[BANKSIZE];
 		private string[] m_strUSBSymbolicLinks = new string[0];
 		public string m_strAddress = "";
 		private string _port = "";
@@ -1778,7 +1778,7 @@ namespace ZenveTra
 			buf = new byte[BANK_SIZE];
 			for (int i = 0; i < buf.Length; i++)
 			{
-				buf[i] = 0xFF;
+				buf[i] = BUFDEFAULTVALUE;
 			}
 			try
 			{
@@ -2192,10 +2192,10 @@ namespace ZenveTra
 							// If endaddr is 0, this divides by zero. The exception then ends the
 							// burn through the catch below.
 							_report.WriteProgress((int)((cksum_len * 100) / endaddr));
-							byte[] tobuf = new byte[512];
+							byte[] tobuf = new byte[UART_BB_BLOCK_SIZE];
 							// Data always goes out from buffer offset 0, in 512-byte steps.
-							Array.Copy(filebuf, addr, tobuf, 0, 512);
-							addr += 512;
+							Array.Copy(filebuf, addr, tobuf, 0, UART_BB_BLOCK_SIZE);
+							addr += UART_BB_BLOCK_SIZE;
 							if (this.isForHDCP != 6)
 							{
 								if (block % 64 == 0)
@@ -2208,7 +2208,7 @@ namespace ZenveTra
 							}
 							else
 								writeSPIFlash(ref uPort, ref tobuf, 0, block++, 0, ref cs, ref cs_l, ref xor);
-							cksum_len += 512;
+							cksum_len += UART_BB_BLOCK_SIZE;
 							state = TRANSMITTER_STATE.wait_for_ack;
 
 							break;
@@ -2725,7 +2725,7 @@ namespace ZenveTra
 						_report.WriteMsg(Msg.GetStr(MsgId.FILE_OPEN) + ":" + Bank0_FilePath.Text);
 						for (int i = 0; i < buf.Length; i++)
 						{
-							buf[i] = 0xFF;
+							buf[i] = BUFDEFAULTVALUE;
 						}
 						LoadFile(Bank0_FilePath.Text, ref buf, ref saddr, ref eaddr);
 						ProgVeifyBank_UpdateMCU(0, buf, saddr, eaddr);
@@ -2736,7 +2736,7 @@ namespace ZenveTra
 						_report.WriteMsg(Msg.GetStr(MsgId.FILE_OPEN) + ":" + Bank1_FilePath.Text);
 						for (int i = 0; i < buf.Length; i++)
 						{
-							buf[i] = 0xFF;
+							buf[i] = BUFDEFAULTVALUE;
 						}
 						LoadFile(Bank1_FilePath.Text, ref buf, ref saddr, ref eaddr);
 						ProgVeifyBank_UpdateMCU(1, buf, saddr, eaddr);
@@ -2747,7 +2747,7 @@ namespace ZenveTra
 						_report.WriteMsg(Msg.GetStr(MsgId.FILE_OPEN) + ":" + Bank2_FilePath.Text);
 						for (int i = 0; i < buf.Length; i++)
 						{
-							buf[i] = 0xFF;
+							buf[i] = BUFDEFAULTVALUE;
 						}
 						LoadFile(Bank2_FilePath.Text, ref buf, ref saddr, ref eaddr);
 						ProgVeifyBank_UpdateMCU(2, buf, saddr, eaddr);
@@ -2760,7 +2760,7 @@ namespace ZenveTra
 					{
 						for (int i = 0; i < buf.Length; i++)
 						{
-							buf[i] = 0xFF;
+							buf[i] = BUFDEFAULTVALUE;
 						}
 						LoadFile(Bank0_FilePath.Text, ref buf, ref saddr, ref eaddr);
 						ProgVeify_UpdateMCU(buf, saddr, eaddr);
