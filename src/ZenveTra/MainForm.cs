@@ -1744,8 +1744,6 @@ namespace ZenveTra
 				ShowConsoleMsg(string.Format("Total Checksum : 0x{0}, XOR : 0x{1}\n\n",
 					checksum.ToString("X4"), xor1.ToString("X2")));
 
-				uPort.Close();
-
 				if (ret)
 				{
 					WriteMsg(optionstr + " OK!");
@@ -1753,9 +1751,12 @@ namespace ZenveTra
 			}
 			catch (Exception e)
 			{
-				uPort.Close();
 				WriteErr(e.Message);
 				ret = false;
+			}
+			finally
+			{
+				uPort.Close();
 			}
 
 			return ret;
@@ -2300,11 +2301,9 @@ namespace ZenveTra
 						this._report.WriteMsg(string.Format("Updating All EEPROM Finish, Please check LED"));
 				this.isUpdateSubMCU = false;
 				this.isUpdateMainMCU = false;
-				uPort.Close();
 			}
 			catch (Exception localException)
 			{
-				uPort.Close();
 				ShowConsoleMsg("\n\nN     N   GGGGGG\n");
 				ShowConsoleMsg("NN    N   G     G\n");
 				ShowConsoleMsg("N N   N   G     \n");
@@ -2315,6 +2314,7 @@ namespace ZenveTra
 			}
 			finally
 			{
+				uPort.Close();
 				SetStarConsoleBT(true);
 			}
 		}
